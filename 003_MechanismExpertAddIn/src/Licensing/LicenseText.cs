@@ -17,18 +17,18 @@ namespace MechanismExpert.AddIn.Licensing
         {
             switch (r.Outcome)
             {
-                case ActivationOutcome.Activated:            return Loc.T("Lic_ActivatedOk");
+                case ActivationOutcome.Ok:                   return Loc.T("Lic_ActivatedOk");
                 case ActivationOutcome.KeyTooShort:          return Loc.T("Lic_KeyTooShort");
                 case ActivationOutcome.KeyNotFound:          return Loc.T("Lic_KeyNotFound");
-                case ActivationOutcome.NoSeatAvailable:      return Loc.T("Lic_NoSeat");
-                case ActivationOutcome.KeySuspended:         return Loc.T("Lic_Suspended");
-                case ActivationOutcome.TooManyAttempts:      return Loc.T("Lic_TooMany");
-                case ActivationOutcome.ServerUnavailable:    return Loc.T("Lic_ServerDown");
+                case ActivationOutcome.NoSeat:               return Loc.T("Lic_NoSeat");
+                case ActivationOutcome.Suspended:            return Loc.T("Lic_Suspended");
+                case ActivationOutcome.TooMany:              return Loc.T("Lic_TooMany");
+                case ActivationOutcome.ServerDown:           return Loc.T("Lic_ServerDown");
                 case ActivationOutcome.Timeout:              return Loc.T("Lic_Timeout");
-                case ActivationOutcome.NetworkUnavailable:   return Loc.T("Lic_NoNetwork");
-                case ActivationOutcome.BadServerResponse:    return Loc.T("Lic_BadResponse");
+                case ActivationOutcome.NoNetwork:            return Loc.T("Lic_NoNetwork");
+                case ActivationOutcome.BadResponse:          return Loc.T("Lic_BadResponse");
                 case ActivationOutcome.UpdateRequired:       return Loc.T("Lic_UpdateRequired");
-                case ActivationOutcome.KeyWrongProduct:
+                case ActivationOutcome.WrongProduct:
                     // For a key belonging to another product, server text is preferred;
                     // whitespace-only text counts as absent and the local message is used.
                     return string.IsNullOrWhiteSpace(r.ServerText) ? Loc.T("Lic_WrongProduct") : r.ServerText;
