@@ -32,20 +32,21 @@ namespace MechanismExpert.Tests
             try
             {
                 new MechanismSettings().Save();
+                Loc.Set(Loc.Lang.Auto, "german");
                 using (var form = new SettingsForm())
                 {
                     form.Show();
-                    Ui.All(form).OfType<ComboBox>().Single().SelectedIndex = (int)Loc.Lang.German;
+                    Ui.All(form).OfType<ComboBox>().Single().SelectedIndex = (int)Loc.Lang.French;
                     string notice = null;
-                    Ui.WhenModal(() => Ui.Find<Button>(form, "Save").PerformClick(), box => notice = box.Text);
-                    Assert.Equal((Product.Caption, "de"), (notice, Loc.Code));
-                    Assert.Equal(Loc.Lang.German, MechanismSettings.Load().Language);
+                    Ui.WhenModal(() => Ui.Find<Button>(form, "Speichern").PerformClick(), box => notice = box.Text);
+                    Assert.Equal((Product.Caption, "fr"), (notice, Loc.Code));
+                    Assert.Equal(Loc.Lang.French, MechanismSettings.Load().Language);
 
                     // Same language again, so the only message is the failure's.
                     Directory.CreateDirectory(path + ".tmp");
                     form.DialogResult = DialogResult.None;
                     string failure = null;
-                    Ui.WhenModal(() => Ui.Find<Button>(form, "Save").PerformClick(), box => failure = box.Text);
+                    Ui.WhenModal(() => Ui.Find<Button>(form, "Speichern").PerformClick(), box => failure = box.Text);
                     Assert.Equal((Product.Caption, DialogResult.None, true), (failure, form.DialogResult, form.Visible));
                 }
             }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using Calvedor.Licensing;
 using MechanismExpert.AddIn.Licensing;
 using Xunit;
@@ -196,6 +197,8 @@ namespace MechanismExpert.Tests
                 TrialRecordResult over = counter.RecordSuccessfulOutput();
                 Assert.Equal((false, TrialCounter.Limit), (over.Success, over.Used));
                 Assert.True(product.Counter(_root).IsExhausted);
+                Trial.TestSayaci(counter);
+                Assert.Contains("sayac=5/5", Trial.Tanila());
                 Directory.Delete(_root, true);
             }
         }
@@ -211,6 +214,36 @@ namespace MechanismExpert.Tests
                 Assert.Equal(0, product.Counter(_root).Remaining);
                 Directory.Delete(_root, true);
             }
+        }
+
+        [Fact]
+        public void HealsAMissingStoreAndKeepsCountsThatCouldNotBeWritten()
+        {
+            using (var product = new TestProduct())
+            {
+                product.Counter(_root).RecordSuccessfulOutput();
+                product.Counter(_root).RecordSuccessfulOutput();
+                string file = Directory.GetFiles(Path.Combine(_root, "local"), "*.dat", SearchOption.AllDirectories).Single();
+                File.Delete(file);
+                Assert.Equal(2, product.Counter(_root).Used);
+                Assert.True(File.Exists(file));
+                Directory.Delete(_root, true);
+            }
+            var log = new List<string>();
+            var counter = new TrialCounter("Test Product", new ICounterStore[] { new BrokenStore() }, "FP", null, log.Add);
+            TrialRecordResult r = counter.RecordSuccessfulOutput();
+            Assert.Equal((false, 1, 0, 1), (r.Success, r.Used, r.StoresWritten, counter.Used));
+            Assert.Contains(log, l => l.Contains("KRITIK"));
+        }
+
+        sealed class BrokenStore : ICounterStore
+        {
+            public string Label => "broken";
+            public bool Optional => false;
+            public string Read() => null;
+            public void Write(string payload) => throw new IOException("read-only");
+            public bool Probe(out string reason) { reason = "read-only"; return false; }
+            public string DescribeWriteFailure() => "read-only";
         }
 
         [Fact]

@@ -19,7 +19,9 @@ namespace MechanismExpert.AddIn.UI
         {
             DialogStyle.Prepare(this);
             ProductIcon.Apply(this);
-            _ayar = MechanismSettings.Load();
+            // Load applies the stored language again; under Auto the language now in force stands for
+            // the host's, which this dialog does not know.
+            _ayar = MechanismSettings.Load(null, Loc.Code);
             Text = Product.WindowTitle(Loc.T("Win_Settings"));
             FormBorderStyle = FormBorderStyle.FixedDialog;
             MaximizeBox = false;
