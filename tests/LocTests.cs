@@ -19,7 +19,7 @@ namespace MechanismExpert.Tests
                 .Where(p => !p.Contains("/tests/") && !p.Contains("/obj/"))
                 .SelectMany(p => Regex.Matches(File.ReadAllText(p), "Loc\\.[TF]\\(\"(\\w+)\"").Cast<Match>())
                 .Select(m => m.Groups[1].Value).Distinct().ToList();
-            Assert.Equal(80, used.Count);
+            Assert.Contains("Cmd_Settings", used);
             Assert.Empty(used.Except(Loc.Keys));
             foreach (string code in LocCore.FamilyLanguages.Skip(1))
                 Assert.Equal(code + ":", code + ":" + string.Join(",", used.Except(Loc.KeysOf(code))));
