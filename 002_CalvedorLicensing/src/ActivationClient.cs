@@ -114,7 +114,7 @@ namespace Calvedor.Licensing
             try
             {
                 using (var doc = JsonDocument.Parse(json))
-                    return doc.RootElement.TryGetProperty(name, out var e) && e.ValueKind == JsonValueKind.String ? e.GetString() : null;
+                    return LicenseBlob.Str(doc.RootElement, name);
             }
             catch { return null; }
         }

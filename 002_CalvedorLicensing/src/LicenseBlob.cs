@@ -102,7 +102,8 @@ namespace Calvedor.Licensing
             catch { return false; }
         }
 
-        static string Str(JsonElement root, string name) =>
+        /// <summary>A string property, or null when it is missing or not a string.</summary>
+        internal static string Str(JsonElement root, string name) =>
             root.TryGetProperty(name, out var e) && e.ValueKind == JsonValueKind.String ? e.GetString() : null;
     }
 }

@@ -38,8 +38,9 @@ namespace Calvedor.Licensing
             LicenseBlob blob;
             try
             {
-                if (!File.Exists(FilePath)) return st;
-                blob = LicenseBlob.Parse(File.ReadAllText(FilePath));
+                string path = FilePath;
+                if (!File.Exists(path)) return st;
+                blob = LicenseBlob.Parse(File.ReadAllText(path));
             }
             catch { return st; }
             if (!blob.Verify(out _)) return st;
@@ -64,8 +65,9 @@ namespace Calvedor.Licensing
             if (!blob.Verify(out err)) return false;
             try
             {
-                Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
-                File.WriteAllText(FilePath, blob.Text, new UTF8Encoding(false));
+                string path = FilePath;
+                Directory.CreateDirectory(Path.GetDirectoryName(path));
+                File.WriteAllText(path, blob.Text, new UTF8Encoding(false));
                 return true;
             }
             catch (Exception ex)
@@ -77,7 +79,7 @@ namespace Calvedor.Licensing
 
         public static void Sil()
         {
-            try { if (File.Exists(FilePath)) File.Delete(FilePath); }
+            try { File.Delete(FilePath); }
             catch { }
         }
     }
