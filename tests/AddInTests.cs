@@ -56,6 +56,8 @@ namespace MechanismExpert.Tests
             Assert.True(again.DisconnectFromSW());
             Assert.Empty(m.Tabs);
             Assert.Empty(m.Groups);
+            // The stored group survives a normal unload, so the next load keeps the user's layout.
+            Assert.True(m.GetGroupDataFromRegistry(group.UserId, out _));
         }
     }
 

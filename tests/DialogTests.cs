@@ -60,9 +60,11 @@ namespace MechanismExpert.Tests
         [Fact]
         public void AboutShowsVersionAndTrialAndRefreshesAfterTheLicenceDialog()
         {
+            System.Drawing.Image logo;
             using (var product = new TestProduct())
             using (var form = new AboutForm())
             {
+                logo = Ui.All(form).OfType<PictureBox>().Single().Image;
                 var counter = product.Counter(_root);
                 Trial.TestSayaci(counter);
                 form.Show();
@@ -80,6 +82,8 @@ namespace MechanismExpert.Tests
                 Assert.IsType<LicenseForm>(opened);
                 Assert.Equal(Loc.F("Gate_TrialLeft", 4, 5), row.StatusText);
             }
+            // The closed dialog has let go of its logo.
+            Assert.Throws<ArgumentException>(() => logo.Width);
         }
 
         [Fact]

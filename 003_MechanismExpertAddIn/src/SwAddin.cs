@@ -434,8 +434,9 @@ namespace MechanismExpert.AddIn
 
             if (_cmdGroup != null)
             {
-                // Called only when a group was created during this session.
-                _cmdMgr.RemoveCommandGroup2(MainCmdGroupId, false);
+                // Called only when a group was created during this session. Runtime only, so the
+                // group's stored data stays for the next load.
+                _cmdMgr.RemoveCommandGroup2(MainCmdGroupId, true);
                 _cmdGroup = null;
             }
         }

@@ -68,7 +68,14 @@ namespace HostStandIn
             return group;
         }
 
-        public bool RemoveCommandGroup2(int userId, bool runtimeOnly) => Groups.Remove(userId);
+        /// <summary>Unless runtimeOnly, the group's stored item ids go too.</summary>
+        public bool RemoveCommandGroup2(int userId, bool runtimeOnly)
+        {
+            if (!runtimeOnly)
+                using (var key = Registry.CurrentUser.OpenSubKey(GroupKey, true))
+                    key?.DeleteValue(userId.ToString(), false);
+            return Groups.Remove(userId);
+        }
 
         public ICommandTab GetCommandTab(int docType, string name) =>
             Tabs.FirstOrDefault(t => t.DocType == docType && t.Name == name);

@@ -69,6 +69,9 @@ namespace MechanismExpert.AddIn.UI
                 if (System.IO.File.Exists(p)) logo.Image = Image.FromFile(p);
             }
             catch { /* logo yoksa kutu boş kalır; formu boğmaz. */ }
+            // PictureBox does not dispose its image, so the form releases the logo and its file.
+            var logoResmi = logo.Image;
+            Disposed += (s, e) => logoResmi?.Dispose();
 
             var kimlik = new FlowLayoutPanel {
                 FlowDirection = FlowDirection.TopDown, AutoSize = true,
