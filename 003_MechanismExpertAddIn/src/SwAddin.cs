@@ -7,6 +7,7 @@ using SolidWorks.Interop.sldworks;
 using SolidWorks.Interop.swpublished;
 using MechanismExpert.AddIn.UI;
 using MechanismExpert.Core.Localization;
+using MechanismExpert.Core.Settings;
 using System.Globalization;
 using System.Threading.Tasks;
 using MechanismExpert.AddIn.Licensing;
@@ -40,9 +41,9 @@ namespace MechanismExpert.AddIn
         /// All three commands share the same item type; LayoutSignature records each one, so
         /// changing any of them forces a clean registration.
         /// </summary>
-        private const int TypeSettings = 3;
-        private const int TypeAbout = 3;
-        private const int TypeLicense = 3;
+        private const int TypeSettings = MenuAndToolbar;
+        private const int TypeAbout = MenuAndToolbar;
+        private const int TypeLicense = MenuAndToolbar;
 
         /// <summary>
         /// Registry value (under <see cref="Product.RegistryPath"/>) holding the signature of
@@ -58,10 +59,10 @@ namespace MechanismExpert.AddIn
         /// </summary>
         private static string LayoutSignature() =>
             string.Format(CultureInfo.InvariantCulture, "v1;{0};{1}:{2};{3}:{4};{5}:{6}",
-                MechanismExpert.Core.Localization.Loc.Code,
-                1, TypeSettings,   // Cmd_Settings (CmdIdSettings)
-                3, TypeLicense,    // Cmd_License  (CmdIdLicense)
-                2, TypeAbout);     // Cmd_About    (CmdIdAbout)
+                Loc.Code,
+                CmdIdSettings, TypeSettings,   // Cmd_Settings
+                CmdIdLicense, TypeLicense,     // Cmd_License
+                CmdIdAbout, TypeAbout);        // Cmd_About
 
         private static string ReadStoredLayout()
         {
@@ -108,7 +109,7 @@ namespace MechanismExpert.AddIn
             ConnectLog("static-ctor", "assembly yuklendi; cozucu kuruluyor");
             // Product identity first.
             try { MechanismIdentity.Kur(); }
-            catch (Exception sex) { ConnectLog("static-ctor", "kimlik: " + sex.Message); }
+            catch (Exception idEx) { ConnectLog("static-ctor", "kimlik: " + idEx.Message); }
 
             // Resolve dependent assemblies (and culture satellites) from the add-in's own folder.
             AppDomain.CurrentDomain.AssemblyResolve += (sender, args) =>
@@ -125,10 +126,9 @@ namespace MechanismExpert.AddIn
                     var dir = Path.GetDirectoryName(typeof(SwAddin).Assembly.Location);
                     if (dir == null) return null;
                     // Localized resource satellites live in a <culture> subfolder.
-                    const StringComparison Oic = StringComparison.OrdinalIgnoreCase;
                     // Only culture-specific resource requests look in <dir>\<culture>\; a neutral
                     // .resources name goes to the plain folder lookup below.
-                    if (simple.EndsWith(".resources", Oic) && !string.IsNullOrEmpty(name.CultureName))
+                    if (simple.EndsWith(".resources", StringComparison.OrdinalIgnoreCase) && !string.IsNullOrEmpty(name.CultureName))
                     {
                         var satellite = Path.Combine(dir, name.CultureName, simple + ".dll");
                         return File.Exists(satellite) ? Assembly.LoadFrom(satellite) : null;
@@ -165,7 +165,7 @@ namespace MechanismExpert.AddIn
                 {
                     // Settings and language are applied before BuildCommandUi, because command
                     // captions and the layout signature read Loc.
-                    var st = MechanismExpert.Core.Settings.MechanismSettings.Load(null, null);
+                    var st = MechanismSettings.Load(null, null);
                     updatesEnabled = st.CheckUpdates;
                     // Stored language, falling back to the running SOLIDWORKS language.
                     Loc.Set(st.Language, SwDili());
@@ -198,9 +198,7 @@ namespace MechanismExpert.AddIn
                 {
                     // Not awaited: a fault inside the returned task is not observed here; this
                     // catch only covers starting the task.
-                    System.Threading.Tasks.Task.Run(() =>
-                        Calvedor.Licensing.ActivationClient
-                            .DogrulamaGerekiyorsaAsync());
+                    Task.Run(() => ActivationClient.DogrulamaGerekiyorsaAsync());
                 }
                 catch (Exception dgEx)
                 {
@@ -208,7 +206,7 @@ namespace MechanismExpert.AddIn
                 }
 
                 // Trial start, also in the background.
-                System.Threading.Tasks.Task.Run(() =>
+                Task.Run(() =>
                 {
                     try { Trial.Baslat(); }
                     catch (Exception tEx) { ConnectLog("Trial.Baslat", tEx.ToString()); }
@@ -255,7 +253,7 @@ namespace MechanismExpert.AddIn
             {
                 // Local time with its offset, in invariant format, so lines from any locale sort
                 // and read the same.
-                var satir = "[" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss zzz", System.Globalization.CultureInfo.InvariantCulture) + "] " + nerede + ": " + ayrinti + Environment.NewLine;
+                var satir = "[" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss zzz", CultureInfo.InvariantCulture) + "] " + nerede + ": " + ayrinti + Environment.NewLine;
                 File.AppendAllText(Path.Combine(Path.GetTempPath(), "MechanismExpert-connect.log"), satir);
             }
             catch { /* log asla ana akışı yıkmasın */ }
@@ -289,7 +287,7 @@ namespace MechanismExpert.AddIn
         private void BuildCommandUi()
         {
             // Error code returned by CreateCommandGroup2.
-            var hasChanged = 0;
+            var createError = 0;
             // The command ids this add-in registers.
             var catalog = new[] { CmdIdSettings, CmdIdLicense, CmdIdAbout };
             bool layoutChanged = true;
@@ -316,12 +314,12 @@ namespace MechanismExpert.AddIn
                 Loc.T("Group_Hint"),
                 -1,
                 layoutChanged,
-                ref hasChanged);
+                ref createError);
 
             if (_cmdGroup == null)
             {
                 ConnectLog("BuildCommandUi",
-                    "CreateCommandGroup2 basarisiz (hata=" + hasChanged + ")");
+                    "CreateCommandGroup2 basarisiz (hata=" + createError + ")");
                 return;
             }
 
@@ -463,7 +461,7 @@ namespace MechanismExpert.AddIn
         {
             SafeInvoke("OnSettings", () =>
             {
-                using (var dlg = new MechanismExpert.AddIn.UI.SettingsForm())
+                using (var dlg = new SettingsForm())
                     dlg.ShowDialog();
             });
         }
@@ -471,7 +469,7 @@ namespace MechanismExpert.AddIn
         {
             SafeInvoke("OnLicense", () =>
             {
-                using (var dlg = new MechanismExpert.AddIn.UI.LicenseForm())
+                using (var dlg = new LicenseForm())
                     dlg.ShowDialog();
             });
         }
@@ -480,7 +478,7 @@ namespace MechanismExpert.AddIn
         {
             SafeInvoke("OnAbout", () =>
             {
-                using (var dlg = new MechanismExpert.AddIn.UI.AboutForm())
+                using (var dlg = new AboutForm())
                     dlg.ShowDialog();
             });
         }
