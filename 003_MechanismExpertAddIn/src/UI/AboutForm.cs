@@ -78,8 +78,8 @@ namespace MechanismExpert.AddIn.UI
                 AutoSizeMode = AutoSizeMode.GrowAndShrink, WrapContents = false,
                 Margin = Padding.Empty
             };
-            kimlik.Controls.Add(Yazi("Mechanism Expert", UiFont.Hero, UiColor.Text, 0, 0));
-            kimlik.Controls.Add(Yazi("Parametric mechanisms for SOLIDWORKS(R)", UiFont.Base, SystemColors.ControlDarkDark, 3, 0));
+            kimlik.Controls.Add(Yazi(Product.Name, UiFont.Hero, UiColor.Text, 0, 0));
+            kimlik.Controls.Add(Yazi(Product.Tagline, UiFont.Base, SystemColors.ControlDarkDark, 3, 0));
             kimlik.Controls.Add(Yazi(Loc.F("Abt_Version", Product.Version), UiFont.Base, UiColor.Muted, 2, 0));
             kimlik.Controls.Add(Yazi(Loc.F("Abt_Build", Product.BuildId),  UiFont.MonoSmall, UiColor.Muted, 1, 0));
 

@@ -7,7 +7,6 @@ using Calvedor.Licensing;
 using Calvedor.Sw.Ui;
 using MechanismExpert.AddIn.Licensing;
 using MechanismExpert.Core.Localization;
-using WinForms = System.Windows.Forms;
 
 namespace MechanismExpert.AddIn.UI
 {
@@ -134,7 +133,7 @@ namespace MechanismExpert.AddIn.UI
 
             Controls.Add(govde);
 
-            var kapat = new WinForms.Button { Text = Loc.T("Btn_Close"), AutoSize = true, DialogResult = DialogResult.OK };
+            var kapat = new Button { Text = Loc.T("Btn_Close"), AutoSize = true, DialogResult = DialogResult.OK };
             // The deactivate button is also passed to the footer, so the footer controls where it
             // sits alongside the close button.
             DialogStyle.Footer(this, null, kapat, _birak);
@@ -146,7 +145,7 @@ namespace MechanismExpert.AddIn.UI
             _birak.Click += (s, e) => Birak();
             // Activation is allowed only once the trimmed key has at least 8 characters; the same
             // threshold is used in DurumuTazele, Birak and IstekDosyasiYaz.
-            _anahtar.TextChanged += (s, e) => _etkinlestir.Enabled = _anahtar.Text.Trim().Length >= 8;
+            _anahtar.TextChanged += (s, e) => _etkinlestir.Enabled = _anahtar.Text.Trim().Length >= ActivationClient.MinKeyLength;
 
             DurumuTazele();
             DialogStyle.Apply(this);
@@ -199,7 +198,7 @@ namespace MechanismExpert.AddIn.UI
                 _birak.Enabled = false;
             }
             // Re-applied last because Bekle(false) enables both buttons unconditionally.
-            _etkinlestir.Enabled = _anahtar.Text.Trim().Length >= 8;
+            _etkinlestir.Enabled = _anahtar.Text.Trim().Length >= ActivationClient.MinKeyLength;
         }
 
         /// <summary>
@@ -221,7 +220,7 @@ namespace MechanismExpert.AddIn.UI
                 return;
             }
             Bekle(false);
-            SonucGoster(r.Ok, r.Ok ? Loc.T("Lic_ActivatedOk") : MechanismExpert.AddIn.Licensing.LicenseText.For(r));
+            SonucGoster(r.Ok, r.Ok ? Loc.T("Lic_ActivatedOk") : LicenseText.For(r));
             DurumuTazele();
         }
 
@@ -238,7 +237,7 @@ namespace MechanismExpert.AddIn.UI
                 return;
             Bekle(true);
             var anahtar = _anahtar.Text.Trim();
-            if (anahtar.Length < 8)
+            if (anahtar.Length < ActivationClient.MinKeyLength)
             {
                 Bekle(false);
                 SonucGoster(false, Loc.T("Lic_NeedKeyToDeactivate"));
@@ -249,7 +248,7 @@ namespace MechanismExpert.AddIn.UI
             // the stored licence stays in place.
             if (r.Ok) LicenseStore.Sil();
             Bekle(false);
-            SonucGoster(r.Ok, r.Ok ? Loc.T("Lic_Deactivated") : MechanismExpert.AddIn.Licensing.LicenseText.For(r));
+            SonucGoster(r.Ok, r.Ok ? Loc.T("Lic_Deactivated") : LicenseText.For(r));
             DurumuTazele();
         }
 
@@ -280,7 +279,7 @@ namespace MechanismExpert.AddIn.UI
         {
             var anahtar = _anahtar.Text.Trim();
             // An offline request needs the same minimum 8-character key as online activation.
-            if (anahtar.Length < 8) { SonucGoster(false, Loc.T("Lic_OfflineNeedKey")); _anahtar.Focus(); return; }
+            if (anahtar.Length < ActivationClient.MinKeyLength) { SonucGoster(false, Loc.T("Lic_OfflineNeedKey")); _anahtar.Focus(); return; }
             using (var sfd = new SaveFileDialog())
             {
                 sfd.Title = Loc.T("Lic_OfflineSaveRequest");

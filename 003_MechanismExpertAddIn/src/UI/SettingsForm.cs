@@ -4,7 +4,6 @@ using MechanismExpert.AddIn.Licensing;
 using MechanismExpert.Core.Localization;
 using MechanismExpert.Core.Settings;
 using Calvedor.Sw.Ui;
-using WinForms = System.Windows.Forms;
 
 namespace MechanismExpert.AddIn.UI
 {
@@ -65,8 +64,8 @@ namespace MechanismExpert.AddIn.UI
             yerlesim.Controls.Add(_surum);
             Controls.Add(yerlesim);
 
-            var kaydet = new WinForms.Button { Text = Loc.T("Btn_Save"), AutoSize = true, DialogResult = DialogResult.OK };
-            var vazgec = new WinForms.Button { Text = Loc.T("Btn_Cancel"), AutoSize = true, DialogResult = DialogResult.Cancel };
+            var kaydet = new Button { Text = Loc.T("Btn_Save"), AutoSize = true, DialogResult = DialogResult.OK };
+            var vazgec = new Button { Text = Loc.T("Btn_Cancel"), AutoSize = true, DialogResult = DialogResult.Cancel };
             DialogStyle.Footer(this, kaydet, vazgec);
 
             // Save handler. The language change is detected before the settings object is
