@@ -18,7 +18,7 @@ namespace MechanismExpert.AddIn.Update
             {
                 try
                 {
-                    using (var key = Microsoft.Win32.Registry.CurrentUser
+                    using (var key = Registry.CurrentUser
                         .OpenSubKey(Product.RegistryPath))
                     {
                         // Anything that is not a string, or that fails to parse, counts as never
@@ -38,7 +38,7 @@ namespace MechanismExpert.AddIn.Update
             {
                 try
                 {
-                    using (var key = Microsoft.Win32.Registry.CurrentUser
+                    using (var key = Registry.CurrentUser
                         .CreateSubKey(Product.RegistryPath))
                         key?.SetValue(Deger, value.ToString("o"));
                 }

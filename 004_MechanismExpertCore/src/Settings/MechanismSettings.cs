@@ -87,8 +87,8 @@ namespace MechanismExpert.Core.Settings
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             // Writing to a side file first means a failed serialization or write leaves the
             // existing settings file intact.
-            var hedef = path + ".tmp";
-            File.WriteAllText(hedef, JsonSerializer.Serialize(this, Pretty),
+            var gecici = path + ".tmp";
+            File.WriteAllText(gecici, JsonSerializer.Serialize(this, Pretty),
                 System.Text.Encoding.UTF8);
             // File.Move throws if the destination exists on .NET Framework, so the old file is
             // removed first.
@@ -96,7 +96,7 @@ namespace MechanismExpert.Core.Settings
             {
                 File.Delete(path);
             }
-            File.Move(hedef, path);
+            File.Move(gecici, path);
         }
     }
 }
