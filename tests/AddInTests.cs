@@ -89,7 +89,7 @@ namespace MechanismExpert.Tests
 
     public class SettingsTests
     {
-        readonly string _path = Path.Combine(Path.GetTempPath(), "me-settings-" + System.Guid.NewGuid().ToString("N"), "settings.json");
+        readonly string _path = Path.Combine(Path.GetTempPath(), "me-settings-" + Guid.NewGuid().ToString("N"), "settings.json");
 
         [Fact]
         public void SettingsFileRules()
